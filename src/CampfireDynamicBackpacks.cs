@@ -805,7 +805,7 @@ namespace Healing_Campfires
             }
 
             // State check done on top of the holder check.
-            return item.itemState == ItemState.Held || item.itemState == ItemState.Backpack;
+            return item.itemState == ItemState.Held || item.itemState == ItemState.InBackpack;
         }
 
         /// <summary>
