@@ -16,7 +16,7 @@ namespace Healing_Campfires
 {
     [BepInDependency("com.github.PEAKModding.PEAKLib.Core", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(PhotonCustomPropsPluginGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInPlugin("stovemaker.CozyStoves", "CozyStoves", "1.0.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class CampfireHealingMod : BaseUnityPlugin
     {
         public const string PluginGuid = "campfiremaker.Healing_Campfires";
