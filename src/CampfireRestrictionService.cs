@@ -22,6 +22,12 @@ internal static class CampfireRestrictionService
 
     private const string ReviveRequestMagic = "HC_REVIVE_V1";
 
+    /// <summary>
+    /// Seconds after a revive before the unlock may be sent, so revived players have reappeared
+    /// before they are counted.
+    /// </summary>
+    private const float UnlockDelayAfterReviveSeconds = 2f;
+
     private static bool _eventsRegistered;
 
     /// <summary>
@@ -300,6 +306,38 @@ internal static class CampfireRestrictionService
         // Clears only the flag. The entry stays until CleanupFire.
         if (PendingByInstanceId.TryGetValue(fire.GetInstanceID(), out var state))
             state.AwaitingUnlock = false;
+    }
+
+    public static void DelayUnlockAfterRevive(Vector3 position)
+    {
+        foreach (var state in PendingByInstanceId.Values)
+        {
+            if (state.AwaitingUnlock && CoversWithMoraleRadius(state.Fire, position))
+                state.UnlockNotBefore = Time.time + UnlockDelayAfterReviveSeconds;
+        }
+    }
+
+    /// <summary>
+    /// True while the unlock is deferred and a fire awaiting it covers origin: its morale boost
+    /// waits for GrantDeferredMorale.
+    /// </summary>
+    public static bool ShouldSuppressMoraleBoost(Vector3 origin)
+    {
+        if (!ShouldDeferUnlock)
+            return false;
+
+        foreach (var state in PendingByInstanceId.Values)
+        {
+            if (state.AwaitingUnlock && CoversWithMoraleRadius(state.Fire, origin))
+                return true;
+        }
+
+        return false;
+    }
+
+    private static bool CoversWithMoraleRadius(Campfire fire, Vector3 position)
+    {
+        return fire != null && Vector3.Distance(fire.transform.position, position) <= GetMoraleRadius(fire);
     }
 
     public static void SkipVanillaFirstLightMorale(Campfire fire)
