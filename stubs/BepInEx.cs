@@ -21,12 +21,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -120,21 +118,21 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T _minValue;
+        private readonly T _maxValue;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            _minValue = minValue;
+            _maxValue = maxValue;
         }
-
-        public T MinValue { get; }
-        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0)
-                return MinValue;
-            if (MaxValue.CompareTo(value) < 0)
-                return MaxValue;
+            if (_minValue.CompareTo(value) > 0)
+                return _minValue;
+            if (_maxValue.CompareTo(value) < 0)
+                return _maxValue;
             return value;
         }
     }

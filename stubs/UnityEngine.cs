@@ -77,7 +77,8 @@ namespace UnityEngine
         public GameObject(string name)
         {
             this.name = name;
-            transform = AddComponent<Transform>();
+            transform = new Transform { gameObject = this };
+            _components.Add(transform);
             Scene.Add(this);
         }
 
@@ -85,18 +86,37 @@ namespace UnityEngine
 
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value) => _activeSelf = value;
+        /// <summary>Activating runs Awake on the components that have not had it yet, as Unity does.</summary>
+        public void SetActive(bool value)
+        {
+            _activeSelf = value;
+            if (activeInHierarchy)
+            {
+                foreach (Component component in GetComponentsInChildren<Component>(false))
+                    Awaken(component);
+            }
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        /// <summary>Runs the component's Awake at once, as Unity does.</summary>
+        /// <summary>Runs the component's Awake at once when the object is active, as Unity does.</summary>
         public Component AddComponent(Type componentType)
         {
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             _components.Add(component);
-            MessageSender.Send(component, "Awake");
+            if (activeInHierarchy)
+                Awaken(component);
             return component;
+        }
+
+        private static void Awaken(Component component)
+        {
+            if (component.awoken)
+                return;
+
+            component.awoken = true;
+            MessageSender.Send(component, "Awake");
         }
 
         public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
@@ -148,6 +168,8 @@ namespace UnityEngine
 
     public class Component : Object
     {
+        internal bool awoken;
+
         public GameObject gameObject { get; internal set; }
 
         public Transform transform => gameObject.transform;
