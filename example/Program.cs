@@ -86,6 +86,15 @@ internal static class Program
         Console.WriteLine($"== You take 0.2 Poison at the fire: {(refused ? "refused" : "taken")}.");
         PrintPiles(campfire);
 
+        if (remotes.Count > 0)
+        {
+            Character fallen = remotes[0].Character;
+            fallen.data.dead = true;
+            Console.WriteLine($"== {fallen.gameObject.name} falls. The lit fire says: {campfire.GetInteractionText().Replace("\n", " | ")}");
+            campfire.Interact_CastFinished(you);
+            Console.WriteLine($"== You finish the interaction: {fallen.gameObject.name} is {(fallen.data.dead ? "dead" : "alive")}.");
+        }
+
         if (remotes.Count > 2)
         {
             (Player player, Character character) = remotes[remotes.Count - 1];
@@ -98,10 +107,15 @@ internal static class Program
         Console.WriteLine();
         Console.WriteLine("Settings file: " + Path.Combine(Paths.ConfigPath, CampfireHealingMod.PluginGuid + ".cfg"));
         PrintPiles(campfire);
+        foreach (KeyValuePair<object, object> property in PhotonNetwork.CurrentRoom.CustomProperties)
+            Console.WriteLine($"Room property {property.Key}: {property.Value}");
         Console.WriteLine("Players: " + Describe());
-        Console.WriteLine("Your statuses: " + string.Join(", ", Enum.GetValues<CharacterAfflictions.STATUSTYPE>()
-            .Select(s => (s, you.refs.afflictions.GetCurrentStatus(s))).Where(p => p.Item2 > 0f)
-            .Select(p => $"{p.s} {p.Item2:F3}").DefaultIfEmpty("none")));
+        foreach (Character character in Character.AllCharacters)
+        {
+            Console.WriteLine($"Statuses of {character.gameObject.name}: " + string.Join(", ", Enum.GetValues<CharacterAfflictions.STATUSTYPE>()
+                .Select(s => (s, character.refs.afflictions.GetCurrentStatus(s))).Where(p => p.Item2 > 0f)
+                .Select(p => $"{p.s} {p.Item2:F3}").DefaultIfEmpty("none")));
+        }
         Console.WriteLine($"Segment: {segmentBefore} -> {MapHandler.currentSegment}");
         Console.WriteLine("Morale stamina given: " + string.Join(", ", Character.AllCharacters.Select(c => $"{c.gameObject.name} {c.data.extraStamina:F2}")));
     }
