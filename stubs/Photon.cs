@@ -27,11 +27,10 @@ namespace ExitGames.Client.Photon
         public object CustomData;
     }
 
+    /// <summary>Everything is delivered at once here, so the options change nothing.</summary>
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -58,7 +57,7 @@ namespace Photon.Realtime
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
     }
 
