@@ -480,7 +480,9 @@ namespace Healing_Campfires
                     }
 
                     destroyed++;
-                    present = CountPresentBackpacks(state);
+                    // A destroyed backpack stays in the scene until the end of the frame, so a
+                    // recount would find it again.
+                    present--;
                 }
             }
 

@@ -609,7 +609,9 @@ internal static class CampfireDynamicMallowService
             {
                 if (!TryDestroyOneExtra(state)) break;
                 destroyed++;
-                present = CountPresentMallows(state);
+                // A destroyed item stays in the scene until the end of the frame, so a recount
+                // would find it again.
+                present--;
             }
         }
 

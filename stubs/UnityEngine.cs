@@ -29,13 +29,26 @@ namespace UnityEngine
 
         public int GetInstanceID() => _instanceId;
 
-        /// <summary>Destroys at once; Unity waits for the end of the frame.</summary>
+        private static readonly List<Object> PendingDestroy = new List<Object>();
+
+        /// <summary>Takes effect at the end of the frame, as in Unity: until then the object is still there.</summary>
         public static void Destroy(Object obj)
         {
-            if (obj is GameObject go)
-                go.DestroyTree();
-            else if (obj is Component component && !component.destroyed)
-                component.gameObject.RemoveComponent(component);
+            if (obj != null && !PendingDestroy.Contains(obj))
+                PendingDestroy.Add(obj);
+        }
+
+        internal static void DestroyPending()
+        {
+            foreach (Object obj in PendingDestroy.ToArray())
+            {
+                if (obj is GameObject go)
+                    go.DestroyTree();
+                else if (obj is Component component && !component.destroyed)
+                    component.gameObject.RemoveComponent(component);
+            }
+
+            PendingDestroy.Clear();
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -224,8 +237,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The frame loop: advances Time.time and sends Update to every live, active MonoBehaviour
-    /// that has one, as Unity does each frame.
+    /// The frame loop: advances Time.time, sends Update to every live, active MonoBehaviour that
+    /// has one and, at the end of the frame, destroys what was marked, as Unity does each frame.
     /// </summary>
     public static class PlayerLoop
     {
@@ -240,6 +253,8 @@ namespace UnityEngine
                         MessageSender.Send(component, "Update");
                 }
             }
+
+            Object.DestroyPending();
         }
     }
 

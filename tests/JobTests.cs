@@ -223,6 +223,11 @@ namespace Healing_Campfires.Tests
             Frames(1f);
             Assert.Equal(3, Lying("Backpack").Length);
             Assert.Contains(backpacks[0], Lying("Backpack"));
+
+            PhotonNetwork.RemovePlayer(PhotonNetwork.PlayerList[1]);
+            Frames(1f);
+            Assert.Equal(2, Lying("Backpack").Length);
+            Assert.Contains(backpacks[0], Lying("Backpack"));
         }
 
         [Fact]
