@@ -138,11 +138,17 @@ namespace Healing_Campfires
 
         /// <summary>
         /// Debounces sync requests. Each call pushes the run time to 0.75 s from now, so a burst of
-        /// calls leads to one sync. A later call replaces the pending reason and root id. A root id
-        /// of 0 means all relevant campfires.
+        /// calls leads to one sync. A later call replaces the pending reason; a pending request for
+        /// another root, or for all, makes it a sync of all. A root id of 0 means all relevant
+        /// campfires.
         /// </summary>
         public static void RequestDeferredSync(string reason, int rootId = 0)
         {
+            if (_deferredSyncAt >= 0f && _deferredSyncRootId != rootId)
+            {
+                rootId = 0;
+            }
+
             _deferredSyncReason = reason ?? "sync";
             _deferredSyncAt = Time.time + 0.75f;
             _deferredSyncRootId = rootId;

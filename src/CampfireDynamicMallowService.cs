@@ -460,12 +460,12 @@ internal static class CampfireDynamicMallowService
     }
 
     /// <summary>
-    /// Each request replaces the pending one. The 0.75 s delay restarts and only the last reason
-    /// and root id are kept, so a single-fire request can replace a pending all-fires one, and the
-    /// other way round.
+    /// Each request restarts the 0.75 s delay and keeps only the last reason. A pending request for
+    /// another fire, or for all of them, turns the sync into an all-fires one, so no fire is dropped.
     /// </summary>
     public static void RequestDeferredSync(string reason, int rootId = 0)
     {
+        if (_deferredSyncAt >= 0f && _deferredSyncRootId != rootId) rootId = 0;
         _deferredSyncReason = reason ?? "sync";
         _deferredSyncAt = Time.time + 0.75f;
         _deferredSyncRootId = rootId;

@@ -198,7 +198,10 @@ namespace Healing_Campfires.Tests
             Frames(1f);
             Assert.Equal(3, Lying("Marshmallow").Length + Lying("Glizzy").Length);
 
+            // Another rest stop registers while the all-fires resync waits.
             PhotonNetwork.AddPlayer(Remote(4));
+            Frames(0.1f);
+            MapHandler.SpawnCampfireItems(Fire(At(60f), name: "Campfire_Segment2").gameObject);
             Frames(1f);
             Assert.Equal(4, Lying("Marshmallow").Length + Lying("Glizzy").Length);
 
@@ -224,7 +227,10 @@ namespace Healing_Campfires.Tests
             Assert.Equal(3, Lying("Backpack").Length);
             Assert.Contains(backpacks[0], Lying("Backpack"));
 
+            // A backpack spawner far away registers while the all-fires resync waits.
             PhotonNetwork.RemovePlayer(PhotonNetwork.PlayerList[1]);
+            Frames(0.1f);
+            Spawner(new UnityEngine.GameObject("Ledge"), "BackpackSpawner", "Backpack", At(60f)).TrySpawnItems();
             Frames(1f);
             Assert.Equal(2, Lying("Backpack").Length);
             Assert.Contains(backpacks[0], Lying("Backpack"));

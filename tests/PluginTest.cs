@@ -161,12 +161,14 @@ namespace Healing_Campfires.Tests
                 .ToArray();
         }
 
-        private static void Spawner(GameObject root, string name, string prefabName, Vector3 position)
+        protected static SingleItemSpawner Spawner(GameObject root, string name, string prefabName, Vector3 position)
         {
             var go = new GameObject(name);
             go.transform.parent = root.transform;
             go.transform.position = position;
-            go.AddComponent<SingleItemSpawner>().prefab = Prefabs[prefabName];
+            SingleItemSpawner spawner = go.AddComponent<SingleItemSpawner>();
+            spawner.prefab = Prefabs[prefabName];
+            return spawner;
         }
 
         private static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
