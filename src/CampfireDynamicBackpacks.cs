@@ -684,7 +684,7 @@ namespace Healing_Campfires
             // Spawn points are used in turn, keyed on how many views are tracked. For example, 3
             // tracked views and 2 points give index 1.
             int index = state.TrackedViews.Count % state.SpawnPoints.Count;
-            Transform point = state.SpawnPoints[index] ?? state.SpawnPoints[0];
+            Transform point = state.SpawnPoints[index] != null ? state.SpawnPoints[index] : state.SpawnPoints[0];
             if (point == null)
             {
                 return false;
