@@ -13,7 +13,7 @@ namespace Healing_Campfires
         {
             public GameObject Root;
             public float RegisteredAt;
-            public string PrefabName = "Backpack";
+            public string PrefabName = FallbackPrefabName;
             public readonly List<Transform> SpawnPoints = new List<Transform>();
             public readonly List<PhotonView> TrackedViews = new List<PhotonView>();
         }
