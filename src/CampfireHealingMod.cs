@@ -252,7 +252,7 @@ namespace Healing_Campfires
             // This value is sent as the RPC's applyStatus argument.
             // CampfireEnforceRevivePenaltyPatch returns early when applyStatus is true, so the
             // forced penalties only apply when EnforceRevivePenalty is on and false is sent.
-            bool isCampfiresFirstSegment = !syncedEnforceRevivePenalty;
+            bool applyStatus = !syncedEnforceRevivePenalty;
             int revivedCount = 0;
 
             foreach (Character character in allChars)
@@ -283,7 +283,7 @@ namespace Healing_Campfires
                 Vector3 revivePosition = position + Vector3.up * 1.5f + UnityEngine.Random.insideUnitSphere * 2f;
                 // RpcTarget.All runs the revive, and the penalty postfix, on every client,
                 // including the sender.
-                character.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, revivePosition, isCampfiresFirstSegment, -1);
+                character.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, revivePosition, applyStatus, -1);
                 revivedCount++;
             }
 
