@@ -416,7 +416,7 @@ internal static class CampfireRestrictionService
                     fire.moraleBoost[i].Play(fire.transform.position);
     }
 
-    internal static int CountCharactersInRadiusPublic(Vector3 origin, float radius)
+    internal static int CountCharactersInRadius(Vector3 origin, float radius)
     {
         var count = 0;
         var characters = Character.AllCharacters;
@@ -435,7 +435,7 @@ internal static class CampfireRestrictionService
         return count;
     }
 
-    internal static void ApplyMoraleToCharactersInRadiusPublic(Vector3 origin, float radius, float stamina,
+    internal static void ApplyMoraleToCharactersInRadius(Vector3 origin, float radius, float stamina,
         bool sendToAll)
     {
         var characters = Character.AllCharacters;
