@@ -126,7 +126,7 @@ internal static class CampfireDynamicMallowService
 
         // -1 means no ascent limit. At or above the limit nothing is spawned, but the call still
         // counts as handled.
-        if (spawner.belowAscentRequirement != -1 && Ascents.currentAscent >= (int)spawner.belowAscentRequirement)
+        if (spawner.belowAscentRequirement != -1 && Ascents.currentAscent >= spawner.belowAscentRequirement)
         {
             result = new List<PhotonView>();
             return true;
